@@ -137,8 +137,12 @@ namespace Elmetra
             lock(datasLock)
                 datas.Clear();
 
+            var usrData = gameCoreManager.UserManager.GetUserData();
+            if (usrData == null)
+                return;
+
             #if UNITY_GAMECORE
-            XGameSaveInitializeProviderAsync(gameCoreManager.UserManager.GetUserData().userHandle, GameCoreManager.SCID, false, LoadInitializeCompleted);
+            XGameSaveInitializeProviderAsync(usrData.userHandle, GameCoreManager.SCID, false, LoadInitializeCompleted);
             #endif // UNITY_GAMECORE
         }
 

@@ -67,6 +67,9 @@ namespace Elmetra
         public GameCoreUserManager(GameCoreManager manager)
         {
             gameCoreManager = manager;   
+            #if UNITY_GAMECORE
+            XUserRegisterForChangeEvent(onUserChangeEventHandler, out _);
+            #endif // UNITY_GAMECORE
             AddUser();
         }
         

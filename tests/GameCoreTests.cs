@@ -1,0 +1,184 @@
+using System;
+using System.IO;
+using System.Threading;
+using Elmetra;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using XGamingRuntime;
+using Xunit;
+
+// The stand-ins' state is static: one test at a time (one class), each from a clean console.
+public class GameCoreTests
+{
+    readonly StringWriter log = new StringWriter();
+    readonly string folder = Directory.CreateTempSubdirectory().FullName;
+
+    public GameCoreTests()
+    {
+        SDK.Reset();
+        SceneManager.LastLoadedScene = -1;
+        Environment.SetEnvironmentVariable("XGAMESAVE_FOLDER", folder);
+        Console.SetOut(log);
+    }
+
+    // Unity's part: create the component, then run frames until the condition holds.
+    static GameCoreManager Start() => new GameObject().AddComponent<GameCoreManager>();
+
+    static void RunUntil(GameCoreManager manager, Func<bool> condition)
+    {
+        for (int frame = 0; frame < 300 && !condition(); frame++)
+        {
+            manager.Update();
+            Thread.Sleep(16);
+        }
+        Assert.True(condition());
+    }
+
+    bool Logged(string text)
+    {
+        lock (Console.Out)
+            return log.ToString().Contains(text);
+    }
+
+    static GameCoreManager SignedIn(string gamertag)
+    {
+        SDK.DefaultUser = gamertag;
+        var manager = Start();
+        RunUntil(manager, manager.SaveDataIsInitialized);
+        return manager;
+    }
+
+    [Fact]
+    public void StartSignsInTheDefaultUserAndLoadsSaveData()
+    {
+        var manager = SignedIn("Ada");
+
+        Assert.True(manager.IsInitialized());
+        Assert.Equal("Ada", manager.GetProfileName());
+    }
+
+    [Fact]
+    public void RuntimeFailingToInitialiseLogsAndLeavesNoManagers()
+    {
+        SDK.RuntimeFails = true;
+        var manager = Start();
+        manager.Update();
+
+        Assert.True(Logged("Error initialising the gaming runtime, hresult: -2147467259"));
+        Assert.Null(manager.UserManager);
+        Assert.Null(manager.SaveManager);
+    }
+
+    [Fact]
+    public void SavedDataIsLoadedBackByAFreshStart()
+    {
+        var manager = SignedIn("Ada");
+        manager.SaveJsonData("progress", "{\"level\":3}", false, null);
+        manager.SaveJsonData("progress", "{\"meta\":1}", true, null);
+        manager.EndSaveProcess();
+        RunUntil(manager, manager.SaveProcessEnded);
+
+        SDK.Reset();
+        var fresh = SignedIn("Ada");
+        Assert.Equal("{\"level\":3}", fresh.LoadJsonData("progress", false, null));
+        Assert.Equal("{\"meta\":1}", fresh.LoadJsonData("progress", true, null));
+        Assert.Null(fresh.LoadJsonData("settings", false, null));
+    }
+
+    [Fact]
+    public void SaveWithNobodySignedInWritesNothing()
+    {
+        var manager = Start();
+        RunUntil(manager, () => Logged("AddUserWithUI result => UnknownError"));
+        manager.SaveJsonData("progress", "{}", false, null);
+        manager.EndSaveProcess();
+
+        Assert.True(manager.SaveProcessEnded());
+        Assert.Empty(Directory.GetFileSystemEntries(folder));
+    }
+
+    [Fact]
+    public void WithoutADefaultUserThePickerSignsInAndSwitchUserShowsIt()
+    {
+        SDK.PickerUser = "Bea";
+        var manager = Start();
+        RunUntil(manager, manager.SaveDataIsInitialized);
+        Assert.Equal("Bea", manager.GetProfileName());
+
+        manager.UserManager.SwitchUser();
+        RunUntil(manager, () => Logged("SwitchUser complete 0"));
+    }
+
+    [Fact]
+    public void CancelledPickerSignsNobodyIn()
+    {
+        var manager = Start();
+        RunUntil(manager, () => Logged("AddUserWithUI result => UnknownError"));
+
+        Assert.Null(manager.GetProfileName());
+        Assert.False(manager.SaveDataIsInitialized());
+    }
+
+    [Fact]
+    public void SignInIssueIsResolvedAndSignInGoesOn()
+    {
+        SDK.Account("Ada").SignInIssue = true;
+        var manager = SignedIn("Ada");
+
+        Assert.Equal("Ada", manager.GetProfileName());
+        Assert.False(SDK.Account("Ada").SignInIssue);
+    }
+
+    [Fact]
+    public void OurUserSigningOutReloadsAndReboots()
+    {
+        var manager = SignedIn("Ada");
+        manager.SaveJsonData("progress", "{}", false, null);
+        bool changed = false;
+        manager.UserManager.UsersChanged += (sender, args) => changed = true;
+
+        SDK.SignOut("Ada");
+        RunUntil(manager, () => SceneManager.LastLoadedScene == 0);
+
+        Assert.True(changed);
+        Assert.Null(manager.GetProfileName());
+        Assert.Null(manager.LoadJsonData("progress", false, null));
+    }
+
+    [Fact]
+    public void AnotherAccountSigningOutKeepsOurUser()
+    {
+        var manager = SignedIn("Ada");
+        bool changed = false;
+        manager.UserManager.UsersChanged += (sender, args) => changed = true;
+
+        SDK.SignOut("Bea");
+        RunUntil(manager, () => changed);
+
+        Assert.Equal("Ada", manager.GetProfileName());
+        Assert.Equal(-1, SceneManager.LastLoadedScene);
+    }
+
+    [Fact]
+    public void OnlyGDKAchievementsAreUnlocked()
+    {
+        var manager = SignedIn("Ada");
+        manager.UnlockAchievement(new ElmetraAchievement { GDK = false, GDKId = "2" });
+        manager.UnlockAchievement(new ElmetraAchievement { GDK = true, GDKId = "1" });
+
+        var achievements = SDK.Account("Ada").Achievements;
+        RunUntil(manager, () => Logged("XblAchievementsUpdateAchievementAsync HRESULT:  0x00000000"));
+        Assert.Equal(100u, achievements["1"]);
+        Assert.False(achievements.ContainsKey("2"));
+    }
+
+    [Fact]
+    public void PresenceIsSetForTheSignedInUser()
+    {
+        var manager = SignedIn("Ada");
+        manager.UserManager.UpdatePresenceData(GameCoreUserManager.EPresence.MainMenu);
+
+        RunUntil(manager, () => Logged("XblPresenceSetPresenceAsync result = 0"));
+        Assert.Equal("MainMenu", SDK.Account("Ada").Presence);
+    }
+}
