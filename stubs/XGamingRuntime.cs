@@ -30,13 +30,11 @@ namespace XGamingRuntime
 
     public class XblPresenceRichPresenceIds
     {
-        public string Scid;
         public string PresenceId;
-        public string[] PresenceTokenIds;
 
         public static int Create(string scid, string presenceId, string[] presenceTokenIds, out XblPresenceRichPresenceIds ids)
         {
-            ids = new XblPresenceRichPresenceIds { Scid = scid, PresenceId = presenceId, PresenceTokenIds = presenceTokenIds };
+            ids = new XblPresenceRichPresenceIds { PresenceId = presenceId };
             return 0;
         }
     }
