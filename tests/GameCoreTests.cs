@@ -86,18 +86,6 @@ public class GameCoreTests
     }
 
     [Fact]
-    public void SaveWithNobodySignedInWritesNothing()
-    {
-        var manager = Start();
-        RunUntil(manager, () => Logged("AddUserWithUI result => UnknownError"));
-        manager.SaveJsonData("progress", "{}", false, null);
-        manager.EndSaveProcess();
-
-        Assert.True(manager.SaveProcessEnded());
-        Assert.Empty(Directory.GetFileSystemEntries(folder));
-    }
-
-    [Fact]
     public void WithoutADefaultUserThePickerSignsInAndSwitchUserShowsIt()
     {
         SDK.PickerUser = "Bea";
@@ -110,13 +98,18 @@ public class GameCoreTests
     }
 
     [Fact]
-    public void CancelledPickerSignsNobodyIn()
+    public void CancelledPickerSignsNobodyInAndSaveWritesNothing()
     {
         var manager = Start();
         RunUntil(manager, () => Logged("AddUserWithUI result => UnknownError"));
 
         Assert.Null(manager.GetProfileName());
         Assert.False(manager.SaveDataIsInitialized());
+
+        manager.SaveJsonData("progress", "{}", false, null);
+        manager.EndSaveProcess();
+        Assert.True(manager.SaveProcessEnded());
+        Assert.Empty(Directory.GetFileSystemEntries(folder));
     }
 
     [Fact]
