@@ -230,12 +230,12 @@ namespace XGamingRuntime
             {
                 Queue(() =>
                 {
-                    var achievements = context.User.Achievements;
                     if (xuid != context.User.Xuid)
                     {
                         completed(E_ACCESSDENIED);
                         return;
                     }
+                    var achievements = context.User.Achievements;
                     achievements.TryGetValue(achievementId, out uint progress);
                     achievements[achievementId] = Math.Max(progress, percentComplete);
                     completed(0);
