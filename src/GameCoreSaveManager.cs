@@ -120,6 +120,8 @@ namespace Elmetra
             else
             {
                 Debug.LogErrorFormat("XGameSaveInitializeProvider returned {0:X8}", hr);
+                lock(_saveQueueLock)
+                    _saveQueue.Dequeue();
             }
             #endif // UNITY_GAMECORE
 
@@ -181,6 +183,7 @@ namespace Elmetra
             else
             {
                 Debug.LogErrorFormat("XGameSaveInitializeProvider returned {0:X8}", hr);
+                return;
             }
             #endif // UNITY_GAMECORE
 

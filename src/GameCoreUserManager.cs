@@ -80,6 +80,9 @@ namespace Elmetra
 
         public void UpdatePresenceData(EPresence presence)
         {
+            if (userData == null)
+                return;
+
             #if UNITY_GAMECORE
             if (XblPresenceRichPresenceIds.Create(GameCoreManager.SCID, presence.ToString(), null, out var presenceIds) != 0)
             {
@@ -101,6 +104,9 @@ namespace Elmetra
         public void UnlockAchievement(string achievementId)
         {
             Debug.Log("XblAchievementsUpdateAchievementAsync "+achievementId);
+            if (userData == null)
+                return;
+
             #if UNITY_GAMECORE
             SDK.XBL.XblAchievementsUpdateAchievementAsync(
                 userData.context,
@@ -206,6 +212,9 @@ namespace Elmetra
                 if( hresult == 0 && userHandle != null)
                 {
                     Debug.Log("SwitchUser complete " + hresult + " user handle " + userHandle.GetHashCode());
+                    currentUserData = new UserData();
+                    if (getUserId(userHandle) == UserOpResult.Success)
+                        state = State.GetContext;
                 }
                 else
                 {
@@ -245,6 +254,7 @@ namespace Elmetra
 
                     if(result != UserOpResult.Success)
                     {
+                        state = State.Idle;
                         currentCompletionDelegate?.Invoke(result);
                         return;
                     }
@@ -294,6 +304,7 @@ namespace Elmetra
                     }
                     else if(result != UserOpResult.Success)
                     {
+                        state = State.Idle;
                         currentCompletionDelegate?.Invoke(result);
                         return;
                     }
@@ -331,8 +342,8 @@ namespace Elmetra
                     }
                     else
                     {
-                        completionDelegate?.Invoke(UserOpResult.UnclearedVetoes);
                         state = State.Idle;
+                        completionDelegate?.Invoke(UserOpResult.UnclearedVetoes);
                     }
                 });
                 #endif // UNITY_GAMECORE

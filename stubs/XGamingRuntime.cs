@@ -17,6 +17,8 @@ namespace XGamingRuntime
         public ulong Xuid;
         public ulong LocalId;
         public bool SignInIssue;    // XUserGetId asks for the resolve UI until the issue is resolved
+        public bool IssueStays;     // the resolve UI fails and leaves the issue
+        public bool IdFails;        // XUserGetId fails with an ordinary error
         public Dictionary<string, uint> Achievements = new Dictionary<string, uint>();
         public string Presence;
     }
@@ -51,6 +53,7 @@ namespace XGamingRuntime
         public static string DefaultUser;   // the gamertag signed in silently; null: no default user
         public static string PickerUser;    // the gamertag picked in the account picker; null: it is cancelled
         public static bool RuntimeFails;    // XGameRuntimeInitialize fails
+        public static bool SaveProviderFails;   // XGameSaveInitializeProviderAsync fails
 
         const int E_FAIL = unchecked((int)0x80004005);
         const int E_ABORT = unchecked((int)0x80004004);
@@ -98,7 +101,7 @@ namespace XGamingRuntime
             lock (accounts) accounts.Clear();
             lock (changeHandlers) changeHandlers.Clear();
             DefaultUser = PickerUser = null;
-            RuntimeFails = false;
+            RuntimeFails = SaveProviderFails = false;
         }
 
         static void Queue(Action task)
@@ -131,16 +134,17 @@ namespace XGamingRuntime
 
         public static int XUserGetId(XUserHandle user, out ulong xuid)
         {
-            xuid = user.SignInIssue ? 0 : user.Xuid;
-            return user.SignInIssue ? E_GAMEUSER_RESOLVE_USER_ISSUE_REQUIRED : 0;
+            int hr = user.IdFails ? E_FAIL : user.SignInIssue ? E_GAMEUSER_RESOLVE_USER_ISSUE_REQUIRED : 0;
+            xuid = hr == 0 ? user.Xuid : 0;
+            return hr;
         }
 
         public static void XUserResolveIssueWithUiUtf16Async(XUserHandle user, string url, Action<int> completed)
         {
             Queue(() =>
             {
-                user.SignInIssue = false;
-                completed(0);
+                user.SignInIssue = user.IssueStays;
+                completed(user.IssueStays ? E_ABORT : 0);
             });
         }
 
@@ -168,7 +172,8 @@ namespace XGamingRuntime
         {
             string root = Environment.GetEnvironmentVariable("XGAMESAVE_FOLDER") ?? Path.Combine(Path.GetTempPath(), "xgamesave");
             var provider = new XGameSaveProviderHandle { Folder = Path.Combine(root, user.Xuid.ToString()) };
-            Queue(() => completed(0, provider));
+            int hr = SaveProviderFails ? E_FAIL : 0;
+            Queue(() => completed(hr, hr == 0 ? provider : null));
         }
 
         public static int XGameSaveCreateContainer(XGameSaveProviderHandle provider, string name, out XGameSaveContainerHandle container)

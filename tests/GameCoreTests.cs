@@ -73,6 +73,11 @@ public class GameCoreTests
     public void SavedDataIsLoadedBackByAFreshStart()
     {
         var manager = SignedIn("Ada");
+        manager.SaveJsonData("progress", "{\"level\":2}", false, null);
+        SDK.SaveProviderFails = true;   // this save fails; the next one writes the data as it is then
+        manager.EndSaveProcess();
+        RunUntil(manager, manager.SaveProcessEnded);
+        SDK.SaveProviderFails = false;
         manager.SaveJsonData("progress", "{\"level\":3}", false, null);
         manager.SaveJsonData("progress", "{\"meta\":1}", true, null);
         manager.EndSaveProcess();
@@ -83,22 +88,42 @@ public class GameCoreTests
         Assert.Equal("{\"level\":3}", fresh.LoadJsonData("progress", false, null));
         Assert.Equal("{\"meta\":1}", fresh.LoadJsonData("progress", true, null));
         Assert.Null(fresh.LoadJsonData("settings", false, null));
+
+        // A load that fails is not shown as loaded. Tasks run in order, so once the save that
+        // follows it has ended, the load has too.
+        SDK.SaveProviderFails = true;
+        var failed = Start();
+        RunUntil(failed, () => failed.GetProfileName() != null);
+        failed.EndSaveProcess();
+        RunUntil(failed, failed.SaveProcessEnded);
+        Assert.False(failed.SaveDataIsInitialized());
     }
 
     [Fact]
-    public void WithoutADefaultUserThePickerSignsInAndSwitchUserShowsIt()
+    public void WhenTheDefaultUserCantSignInThePickerDoesAndSwitchUserSignsInAnother()
     {
+        SDK.Account("Ada").IdFails = true;
+        SDK.Account("Cy").SignInIssue = SDK.Account("Cy").IssueStays = true;
         SDK.PickerUser = "Bea";
-        var manager = Start();
-        RunUntil(manager, manager.SaveDataIsInitialized);
-        Assert.Equal("Bea", manager.GetProfileName());
+        GameCoreManager manager = null;
+        foreach (var defaultUser in new[] { null, "Ada", "Cy" })
+        {
+            SDK.DefaultUser = defaultUser;
+            manager = Start();
+            RunUntil(manager, manager.SaveDataIsInitialized);
+            Assert.Equal("Bea", manager.GetProfileName());
+        }
 
+        manager.SaveJsonData("progress", "{}", false, null);
+        SDK.PickerUser = "Dee";
         manager.UserManager.SwitchUser();
-        RunUntil(manager, () => Logged("SwitchUser complete 0"));
+        RunUntil(manager, () => manager.GetProfileName() == "Dee" && manager.SaveDataIsInitialized());
+        Assert.Equal(0, SceneManager.LastLoadedScene);
+        Assert.Null(manager.LoadJsonData("progress", false, null));
     }
 
     [Fact]
-    public void CancelledPickerSignsNobodyInAndSaveWritesNothing()
+    public void PickerSigningNobodyInSavesNothingAndCanBeTriedAgain()
     {
         var manager = Start();
         RunUntil(manager, () => Logged("AddUserWithUI result => UnknownError"));
@@ -110,6 +135,16 @@ public class GameCoreTests
         manager.EndSaveProcess();
         Assert.True(manager.SaveProcessEnded());
         Assert.Empty(Directory.GetFileSystemEntries(folder));
+
+        // A picked account whose id fails signs nobody in either, and the picker can be tried again.
+        SDK.Account("Ada").IdFails = true;
+        SDK.PickerUser = "Ada";
+        bool tried = false;
+        manager.UserManager.AddUserWithUI(result => tried = true);
+        RunUntil(manager, () => tried);
+        SDK.PickerUser = "Bea";
+        manager.UserManager.AddUser();
+        RunUntil(manager, () => manager.GetProfileName() == "Bea");
     }
 
     [Fact]
@@ -136,6 +171,7 @@ public class GameCoreTests
         Assert.True(changed);
         Assert.Null(manager.GetProfileName());
         Assert.Null(manager.LoadJsonData("progress", false, null));
+        manager.UserManager.UpdatePresenceData(GameCoreUserManager.EPresence.MainMenu);   // nobody to set it for
     }
 
     [Fact]
@@ -155,7 +191,10 @@ public class GameCoreTests
     [Fact]
     public void OnlyGDKAchievementsAreUnlocked()
     {
-        var manager = SignedIn("Ada");
+        SDK.DefaultUser = "Ada";
+        var manager = Start();
+        manager.UnlockAchievement(new ElmetraAchievement { GDK = true, GDKId = "3" });   // before sign-in ends
+        RunUntil(manager, manager.SaveDataIsInitialized);
         manager.UnlockAchievement(new ElmetraAchievement { GDK = false, GDKId = "2" });
         manager.UnlockAchievement(new ElmetraAchievement { GDK = true, GDKId = "1" });
 
