@@ -77,16 +77,16 @@ namespace Elmetra
 
             lock(_saveQueueLock)
             {
-                var saveQueue = new Dictionary<string, byte[]>();
+                var blobs = new Dictionary<string, byte[]>();
                 lock(datasLock)
                 {
                     foreach (var item in datas)
                     {
                         var bytes = Encoding.UTF8.GetBytes(item.Value);
-                        saveQueue.Add(item.Key, bytes);
+                        blobs.Add(item.Key, bytes);
                     }
                 }
-                _saveQueue.Enqueue(saveQueue);
+                _saveQueue.Enqueue(blobs);
             }
         
             #if UNITY_GAMECORE
@@ -104,8 +104,8 @@ namespace Elmetra
                 SDK.XGameSaveCreateUpdate(containerHandle, containerName, out var updateHandle);
                 lock(_saveQueueLock)
                 {
-                    var dic = _saveQueue.Dequeue();
-                    foreach (var item in dic)
+                    var blobs = _saveQueue.Dequeue();
+                    foreach (var item in blobs)
                     {
                         SDK.XGameSaveSubmitBlobWrite(updateHandle, item.Key, item.Value);
                     }
