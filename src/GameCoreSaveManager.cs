@@ -45,11 +45,8 @@ namespace Elmetra
         public bool TryGetData(string key, bool meta, out string json)
         {
             string full = FullKey(key, meta);
-            bool res = false;
             lock(datasLock)
-                res = datas.TryGetValue(full, out json);
-            
-            return res;
+                return datas.TryGetValue(full, out json);
         }
 
         public void SetData(string key, bool meta, string json)
@@ -82,8 +79,7 @@ namespace Elmetra
                 {
                     foreach (var item in datas)
                     {
-                        var bytes = Encoding.UTF8.GetBytes(item.Value);
-                        blobs.Add(item.Key, bytes);
+                        blobs.Add(item.Key, Encoding.UTF8.GetBytes(item.Value));
                     }
                 }
                 _saveQueue.Enqueue(blobs);
@@ -169,10 +165,7 @@ namespace Elmetra
                         for (int i = 0; i < blobInfo.Length; i++)
                         {
                             var blob = blobs[i];
-                            var id = blob.Info.Name;
-                            var bytes = blob.Data;
-                            var json = Encoding.UTF8.GetString(bytes);
-                            datas[id] = json;
+                            datas[blob.Info.Name] = Encoding.UTF8.GetString(blob.Data);
                         }
                     }
                 }
