@@ -44,7 +44,7 @@ namespace Elmetra
         private bool                        dispatchUsersChanged;
         private bool                        reboot;
         private UserData                    userData;
-        private GameCoreUserManager.State   state = State.Idle;
+        private State                       state = State.Idle;
         private GameCoreManager gameCoreManager;
 
         public event EventHandler UsersChanged;
@@ -327,7 +327,7 @@ namespace Elmetra
             return true;
         }
 
-        private void ResolveSigninIssueWithUI(XGamingRuntime.XUserHandle userHandle, AddUserCompletedDelegate completionDelegate)
+        private void ResolveSigninIssueWithUI(XUserHandle userHandle, AddUserCompletedDelegate completionDelegate)
         {
             #if UNITY_GAMECORE
             SDK.XUserResolveIssueWithUiUtf16Async(
